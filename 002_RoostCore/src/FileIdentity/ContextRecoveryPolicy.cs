@@ -299,9 +299,9 @@ public static class ContextRecoveryPolicy
 				FileIdentityPolicyResult policy = FileIdentityPolicyEvaluator.Evaluate(
 					mapping.Evidence, currentFileObservation);
 				// A mapping counts only when the evaluator permits automatic activation and rates
-				// the evidence Strong or Exact.
+				// the evidence Strong or Conclusive.
 				return policy.AutomaticActivationPermitted &&
-					policy.EvidenceStrength is FileIdentityEvidenceStrength.Strong or FileIdentityEvidenceStrength.Exact;
+					policy.EvidenceStrength is FileIdentityEvidenceStrength.Strong or FileIdentityEvidenceStrength.Conclusive;
 			})
 			.ToArray();
 		// Zero or several matching mappings leave the resolution unchanged rather than picking

@@ -52,9 +52,9 @@ public static class FileIdentityCandidateEvaluator
                 hasConflictedCandidate
                     ? FileIdentityPolicyGuidance.ReconciliationRequired
                     : FileIdentityPolicyGuidance.StopWithoutPrivateWrite,
-                Candidate: null,
-                Policy: null,
-                InspectedCandidateCount: candidates.Length,
+                UniqueCandidate: null,
+                UniqueCandidatePolicy: null,
+                CandidateCount: candidates.Length,
                 EquallyJustifiedCandidateCount: 0);
         }
 
@@ -80,9 +80,9 @@ public static class FileIdentityCandidateEvaluator
                     .MultipleEquallyJustifiedCandidates,
                 bestStrength,
                 FileIdentityPolicyGuidance.CandidateSelectionRequired,
-                Candidate: null,
-                Policy: null,
-                InspectedCandidateCount: candidates.Length,
+                UniqueCandidate: null,
+                UniqueCandidatePolicy: null,
+                CandidateCount: candidates.Length,
                 EquallyJustifiedCandidateCount: bestCandidates.Length);
         }
 
@@ -103,11 +103,11 @@ public static class FileIdentityCandidateEvaluator
     /// ranking, even with a strong evidence strength.
     /// </summary>
     private static bool IsJustified(FileIdentityPolicyResult result) =>
-        result.Classification is FileIdentityPolicyClassification.Accepted
-            or FileIdentityPolicyClassification.FallbackIdentity
-            or FileIdentityPolicyClassification.UnchangedObservation
-            or FileIdentityPolicyClassification.PossibleMove
-            or FileIdentityPolicyClassification.ReplacementCandidate;
+        result.Classification is FileIdentityPolicyClassification.StrongContinuity
+            or FileIdentityPolicyClassification.NativeIdentityContinuityWithPathChange
+            or FileIdentityPolicyClassification.NativeIdentityOnlyContinuity
+            or FileIdentityPolicyClassification.PathOnlyContinuity
+            or FileIdentityPolicyClassification.ConditionalAtomicSaveContinuity;
 
     /// <summary>
     /// Conflicting ranks below Unavailable, so if a conflicting candidate passes IsJustified it

@@ -44,7 +44,7 @@ public static class FileIdentityEvidenceComparer
                 EqualityComparer<DateTimeOffset>.Default));
 
         // Recognition fields (name, size, write time) are kept out of this set, so they never
-        // produce a match, a difference or a conflict; they only feed HasFallbackSupport.
+        // produce a match, a difference or a conflict; they only feed OnlyRecognitionMetadataAvailable.
         var comparisons = new[]
         {
             normalizedPath,
@@ -66,16 +66,16 @@ public static class FileIdentityEvidenceComparer
             volumeSerial,
             nativeFileId,
             recognition,
-            NormalizedPathMatchesWithDifferentNativeFileId:
+            PathMatchesWithNativeIdChanged:
                 normalizedPath == FileEvidenceComparisonState.Match &&
                 nativeFileId == FileEvidenceComparisonState.Different,
-            NativeFileIdMatchesWithDifferentNormalizedPath:
+            NativeIdMatchesWithPathChanged:
                 nativeFileId == FileEvidenceComparisonState.Match &&
                 normalizedPath == FileEvidenceComparisonState.Different,
-            HasConflictingNativeEvidence: hasMatch && hasDifference,
-            RequiresLocationObservation: comparisons.Contains(
+            HasConflictingIdentityEvidence: hasMatch && hasDifference,
+            HasUnavailableLocatorEvidence: comparisons.Contains(
                 FileEvidenceComparisonState.Unavailable),
-            HasFallbackSupport:
+            OnlyRecognitionMetadataAvailable:
                 allUnavailable &&
                 recognition.HasComparableEvidence,
             hasMatch);

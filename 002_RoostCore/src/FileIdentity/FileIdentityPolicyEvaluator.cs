@@ -608,8 +608,8 @@ public static class FileIdentityPolicyEvaluator
             FileEvidenceState left,
             FileEvidenceState right)
         {
-            // A field is reported only when at least one side is not Available.
-            if (left == FileEvidenceState.Available && right == FileEvidenceState.Available)
+            // A field is reported only when at least one side is not Present.
+            if (left == FileEvidenceState.Present && right == FileEvidenceState.Present)
                 return;
 
             availability.Add(new FileIdentityPolicyEvidenceFact(

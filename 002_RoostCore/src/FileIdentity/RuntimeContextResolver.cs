@@ -98,12 +98,12 @@ public static class RuntimeContextResolver
                 ReferenceEquals(candidate.FileEvidence, candidateSet.UniqueCandidate) ||
                 candidate.FileEvidence == candidateSet.UniqueCandidate);
             FileIdentityPolicyResult selectedPolicy = candidateSet.UniqueCandidatePolicy!;
-            // A unique justified candidate is activated only with StrongFileId or
-            // HashPlusVolumeOrPath strength and the set evaluator's permission; any weaker or
+            // A unique justified candidate is activated only with Conclusive or Strong
+            // strength and the set evaluator's permission; any weaker or
             // conditional evidence drops to IdentityConditional and activates nothing.
             bool automaticActivation = candidateSet.AutomaticActivationPermitted &&
-                selectedPolicy.EvidenceStrength is FileIdentityEvidenceStrength.StrongFileId or
-                FileIdentityEvidenceStrength.HashPlusVolumeOrPath;
+                selectedPolicy.EvidenceStrength is FileIdentityEvidenceStrength.Conclusive or
+                FileIdentityEvidenceStrength.Strong;
             if (automaticActivation)
             {
                 return new RuntimeContextResolutionResult(
@@ -154,7 +154,7 @@ public static class RuntimeContextResolver
                 assessments);
         }
 
-        if (candidateSet.Classification == FileIdentityCandidateSetClassification.ConflictingCandidateSet)
+        if (candidateSet.Classification == FileIdentityCandidateSetClassification.ConflictingEvidence)
         {
             // Only candidates whose own policy is Conflicting are named, while all identity
             // candidates stay as matching IDs.
@@ -294,10 +294,10 @@ public static class RuntimeContextResolver
     /// continuity, which never activates by itself.
     /// </summary>
     private static bool IsJustified(FileIdentityPolicyResult result) => result.Classification is
-        FileIdentityPolicyClassification.ExactFileIdentityMatch or
-        FileIdentityPolicyClassification.FileIdMatchPathDifferent or
-        FileIdentityPolicyClassification.PathContentAndVolumeMatch or
-        FileIdentityPolicyClassification.PathEquivalentNativeIdentityMatch or
+        FileIdentityPolicyClassification.StrongContinuity or
+        FileIdentityPolicyClassification.NativeIdentityContinuityWithPathChange or
+        FileIdentityPolicyClassification.NativeIdentityOnlyContinuity or
+        FileIdentityPolicyClassification.PathOnlyContinuity or
         FileIdentityPolicyClassification.ConditionalAtomicSaveContinuity;
 
     /// <summary>

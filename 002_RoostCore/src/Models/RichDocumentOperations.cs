@@ -106,14 +106,14 @@ public static class RichDocumentOperations
     {
         var lines = NormalizeLines(text).Split('\n');
         // The widest line sets the column count, and shorter lines leave their trailing cells
-        // empty. CreateTable clamps the size to 100 rows and 20 columns, but every line and cell
-        // here is still indexed, so larger input runs past those clamped bounds.
+        // empty. CreateTable clamps the size to 100 rows and 20 columns, and only the rows and
+        // cells the table has are filled, so lines and cells past the clamp are left out.
         var columns = Math.Max(1, lines.Select(line => line.Split('\t').Length).DefaultIfEmpty(1).Max());
         var table = CreateTable(Math.Max(1, lines.Length), columns, headerRow);
-        for (var r = 0; r < lines.Length; r++)
+        for (var r = 0; r < table.Payload!.Rows.Count; r++)
         {
             var cells = lines[r].Split('\t');
-            for (var c = 0; c < cells.Length; c++) table.Payload!.Rows[r].Cells[c].Runs[0].Text = cells[c];
+            for (var c = 0; c < Math.Min(cells.Length, table.Payload.Rows[r].Cells.Count); c++) table.Payload.Rows[r].Cells[c].Runs[0].Text = cells[c];
         }
         return table;
     }

@@ -122,6 +122,79 @@ public sealed class RichBlockPayload
 }
 
 /// <summary>
+/// One block of a document. Runs hold its inline text; Children hold nested blocks; Payload holds
+/// the type-specific data of images, tables, code, sub-notes and files.
+/// </summary>
+public sealed class RichTextBlock
+{
+    public string Id { get; set; } = Guid.NewGuid().ToString("N");
+
+    public string Type { get; set; } = RichBlockTypes.Paragraph;
+
+    public string? Style { get; set; }
+
+    public RichListKind ListKind { get; set; }
+
+    public bool IsChecked { get; set; }
+
+    public int IndentLevel { get; set; }
+
+    public List<RichTextRun> Runs { get; set; } = new();
+
+    public List<RichTextBlock> Children { get; set; } = new();
+
+    public RichBlockPayload? Payload { get; set; }
+}
+
+/// <summary>
+/// A stretch of text with one set of formatting. Null font, size and colours mean the default.
+/// </summary>
+public sealed class RichTextRun
+{
+    public string Text { get; set; } = string.Empty;
+
+    public bool Bold { get; set; }
+
+    public bool Italic { get; set; }
+
+    public bool Underline { get; set; }
+
+    public bool Strikethrough { get; set; }
+
+    public string? FontFamily { get; set; }
+
+    public double? FontSize { get; set; }
+
+    public string? ForegroundColor { get; set; }
+
+    public string? HighlightColor { get; set; }
+
+    public string? Hyperlink { get; set; }
+}
+
+public sealed class RichTableRow
+{
+    public string Id { get; set; } = Guid.NewGuid().ToString("N");
+
+    public List<RichTableCell> Cells { get; set; } = new();
+}
+
+public sealed class RichTableCell
+{
+    public string Id { get; set; } = Guid.NewGuid().ToString("N");
+
+    public List<RichTextRun> Runs { get; set; } = new();
+}
+
+public enum RichListKind
+{
+    None,
+    Bullet,
+    Number,
+    Checklist,
+}
+
+/// <summary>
 /// Outcome of loading. Document may be non-null even when IsSupported is false, so callers can
 /// inspect it. OriginalJson is the input, or empty for null, and is kept so the raw text can be
 /// preserved untouched.

@@ -122,7 +122,7 @@ public static class NoteSearchSnippetBuilder
         }
 
         return new NoteSearchSnippet(
-            UnitType: unit.UnitType,
+            Source: unit.UnitType,
             UnitId: unit.UnitId,
             Text: snippetText,
             Highlights: highlights.OrderBy(span => span.Start).ToArray());
