@@ -3,6 +3,17 @@ using Roost.Core.FileIdentity;
 namespace Roost.Windows.FileIdentity;
 
 /// <summary>
+/// Observes the volume and the file behind a normalized path; failures come back as evidence
+/// states, never as exceptions.
+/// </summary>
+internal interface IWindowsFileIdentityPlatform
+{
+    WindowsVolumeObservation ObserveVolume(string normalizedPath);
+
+    WindowsFileObservation ObserveFile(string normalizedPath);
+}
+
+/// <summary>
 /// Per-volume facts; LocationReachability is already a capability state, not evidence, and is
 /// merged with the file's own reachability.
 /// </summary>

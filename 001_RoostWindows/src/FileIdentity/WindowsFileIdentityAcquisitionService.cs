@@ -67,10 +67,10 @@ public sealed class WindowsFileIdentityAcquisitionService : IFileIdentityAcquisi
         // GetFullPath succeeded.
         capabilities = new FileSystemCapabilities(
              FileCapabilityState.Available,
-             nativeFileId: ToCapability(file.NativeFileId),
-            volumeIdentity: ToCapability(volume.VolumeIdentity),
-            metadata: CombineMetadataCapability(file.SizeBytes, file.LastWriteTimeUtc),
-            locationReachability: CombineReachability(volume.LocationReachability, file.LocationReachability));
+             NativeFileIdentity: ToCapability(file.NativeFileId),
+            VolumeIdentity: ToCapability(volume.VolumeIdentity),
+            Metadata: CombineMetadataCapability(file.SizeBytes, file.LastWriteTimeUtc),
+            LocationReachability: CombineReachability(volume.LocationReachability, file.LocationReachability));
 
         return new FileIdentitySnapshot(
             new FileLocatorEvidence(
