@@ -142,19 +142,20 @@ static void unescape(char *text)
     *out = 0;
 }
 
-/* Finds the mount that holds path (the longest mount point before it), or, when path is NULL, the
- * first mount of device; fills its mount point and file system type. */
+/* Finds the mount that holds path (the longest mount point before it), or, when path is NULL, a
+ * mount of device, the whole filesystem's before a bind mount of part of it; fills its mount point
+ * and file system type. */
 static int find_mount(const char *path, dev_t device, char *mount_point, char *fs_type)
 {
     FILE *mounts = fopen("/proc/self/mountinfo", "r");
     if (!mounts) return 0;
-    char line[8192], point[PATH_MAX], type[256];
+    char line[8192], root[PATH_MAX], point[PATH_MAX], type[256];
     unsigned major_number, minor_number;
     size_t best = 0;
-    int found = 0;
+    int found = 0; /* 1 for a bind mount of part of the filesystem, 2 for the whole of it */
     while (fgets(line, sizeof line, mounts)) {
         char *separator = strstr(line, " - ");
-        if (!separator || sscanf(line, "%*u %*u %u:%u %*s %4095s", &major_number, &minor_number, point) != 3
+        if (!separator || sscanf(line, "%*u %*u %u:%u %4095s %4095s", &major_number, &minor_number, root, point) != 4
             || sscanf(separator + 3, "%255s", type) != 1)
             continue;
         unescape(point);
@@ -164,10 +165,10 @@ static int find_mount(const char *path, dev_t device, char *mount_point, char *f
                 || (strncmp(path, point, length) == 0 && (path[length] == '/' || path[length] == 0));
             if (!holds || length < best) continue;
             best = length;
-        } else if (makedev(major_number, minor_number) != device || found) continue;
+        } else if (makedev(major_number, minor_number) != device || found > (strcmp(root, "/") == 0)) continue;
         strcpy(mount_point, point);
         strcpy(fs_type, type);
-        found = 1;
+        found = 1 + (strcmp(root, "/") == 0);
     }
     fclose(mounts);
     return found;

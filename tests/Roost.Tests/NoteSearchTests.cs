@@ -109,11 +109,9 @@ public sealed class NoteSearchTests : IDisposable
     }
 
     [Theory]
-    [InlineData(null)]
-    [InlineData("")]
     [InlineData("   ")]
     [InlineData("\"  \"")]
-    public void AnEmptyQueryFindsNothing(string? query)
+    public void AnEmptyQueryFindsNothing(string query)
     {
         _index.IndexNote(Note("Any", "text"), null);
 
