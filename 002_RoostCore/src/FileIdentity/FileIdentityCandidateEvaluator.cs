@@ -100,9 +100,10 @@ public static class FileIdentityCandidateEvaluator
 
     /// <summary>
     /// Only these classifications count as support for a candidate; anything else is dropped before
-    /// ranking, even with a strong evidence strength.
+    /// ranking, even with a strong evidence strength. Conditional atomic-save continuity counts, but
+    /// never activates by itself. RuntimeContextResolver reads the same rule.
     /// </summary>
-    private static bool IsJustified(FileIdentityPolicyResult result) =>
+    internal static bool IsJustified(FileIdentityPolicyResult result) =>
         result.Classification is FileIdentityPolicyClassification.StrongContinuity
             or FileIdentityPolicyClassification.NativeIdentityContinuityWithPathChange
             or FileIdentityPolicyClassification.NativeIdentityOnlyContinuity

@@ -138,7 +138,7 @@ public static class RuntimeContextResolver
             // justified are listed as the equal contenders.
             Guid[] equal = assessments.Where(assessment =>
                 assessment.Policy.EvidenceStrength == candidateSet.EvidenceStrength &&
-                IsJustified(assessment.Policy))
+                FileIdentityCandidateEvaluator.IsJustified(assessment.Policy))
                 .Select(assessment => assessment.ContextId)
                 .ToArray();
             return new RuntimeContextResolutionResult(
@@ -288,17 +288,6 @@ public static class RuntimeContextResolver
                 reason)
         };
     }
-
-    /// <summary>
-    /// Classifications counted as positive identity support, including conditional atomic-save
-    /// continuity, which never activates by itself.
-    /// </summary>
-    private static bool IsJustified(FileIdentityPolicyResult result) => result.Classification is
-        FileIdentityPolicyClassification.StrongContinuity or
-        FileIdentityPolicyClassification.NativeIdentityContinuityWithPathChange or
-        FileIdentityPolicyClassification.NativeIdentityOnlyContinuity or
-        FileIdentityPolicyClassification.PathOnlyContinuity or
-        FileIdentityPolicyClassification.ConditionalAtomicSaveContinuity;
 
     /// <summary>
     /// A path alone is enough, but a native file ID needs a volume identity or serial number too,
