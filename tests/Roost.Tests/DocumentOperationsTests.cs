@@ -141,12 +141,13 @@ public class DocumentOperationsTests
     public void TextIsFoundAndReplaced()
     {
         var table = RichDocumentOperations.TableFromTabDelimited("cat\tCatalog");
-        var document = new RichTextDocument { Blocks = [Paragraph("The cat sat. A CAT ran."), table] };
+        var document = new RichTextDocument { Blocks = [Paragraph("The cat sat. A CAT ran."), table, Paragraph("Late fee: fee")] };
 
         var all = RichDocumentOperations.Find(document, "cat");
         var whole = RichDocumentOperations.Find(document, "cat", wholeWord: true);
         var exact = RichDocumentOperations.Find(document, "CAT", matchCase: true);
         var replaced = RichDocumentOperations.ReplaceAll(document, "cat", "dog", wholeWord: true);
+        var literal = RichDocumentOperations.ReplaceAll(document, "fee", "$0.50");
 
         Assert.Equal(4, all.Count);
         Assert.Equal(3, whole.Count);
@@ -155,6 +156,8 @@ public class DocumentOperationsTests
         Assert.Equal(3, replaced);
         Assert.Equal("The dog sat. A dog ran.", Text(document.Blocks[0]));
         Assert.Equal("dog", table.Payload!.Rows[0].Cells[0].Runs[0].Text);
+        Assert.Equal(2, literal);
+        Assert.Equal("Late $0.50: $0.50", Text(document.Blocks[2]));
         Assert.Empty(RichDocumentOperations.Find(document, ""));
     }
 

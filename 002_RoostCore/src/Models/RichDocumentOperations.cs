@@ -225,8 +225,8 @@ public static class RichDocumentOperations
         {
             // Each run is matched and replaced on its own, so text that only matches across a run
             // boundary is neither counted nor replaced, even though Find reports it.
-            foreach (var run in block.Runs) { count += regex.Matches(run.Text).Count; run.Text = regex.Replace(run.Text, replacement ?? string.Empty); }
-            foreach (var cell in block.Payload?.Rows.SelectMany(row => row.Cells) ?? []) foreach (var run in cell.Runs) { count += regex.Matches(run.Text).Count; run.Text = regex.Replace(run.Text, replacement ?? string.Empty); }
+            foreach (var run in block.Runs) { count += regex.Matches(run.Text).Count; run.Text = regex.Replace(run.Text, _ => replacement ?? string.Empty); }
+            foreach (var cell in block.Payload?.Rows.SelectMany(row => row.Cells) ?? []) foreach (var run in cell.Runs) { count += regex.Matches(run.Text).Count; run.Text = regex.Replace(run.Text, _ => replacement ?? string.Empty); }
         }
         return count;
     }
