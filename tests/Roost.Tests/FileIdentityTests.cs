@@ -91,6 +91,7 @@ public class FileIdentityTests
         var notApplied = ContextRecoveryPolicy.TryApplySessionResolution(current, session, Window, otherFile, candidates, out var unchanged);
 
         Assert.Equal(RuntimeContextResolutionKind.IdentityAmbiguous, current.Kind);
+        Assert.True(FileLinkAttentionPolicy.NeedsAttention(ContextKind.File, true, current.Kind, false));
         Assert.Equal(new[] { first, second }.Order(), current.RecoveryCandidateContextIds.Order());
         Assert.True(applied);
         Assert.Equal(RuntimeContextResolutionKind.ExplicitSessionResolved, resolved.Kind);
@@ -222,6 +223,7 @@ public class FileIdentityTests
         Assert.Equal(context, legacy.ResolvedContextId);
         Assert.True(legacy.UsedLegacyFallback);
         Assert.Equal(RuntimeContextResolutionKind.EvidenceUnavailable, unavailable.Kind);
+        Assert.True(FileLinkAttentionPolicy.NeedsAttention(ContextKind.File, true, unavailable.Kind, false));
         Assert.Equal(RuntimeContextResolutionKind.InsufficientIdentityEvidence, refused.Kind);
         Assert.Equal(RuntimeContextResolutionKind.InsufficientIdentityEvidence, capable.Kind);
         Assert.Equal(CurrentWorkKind.RecoveryRequired, CurrentWorkClassifier.Classify(refused));

@@ -138,8 +138,6 @@ public enum RuntimeContextResolutionKind
     IdentityConditional,
     IdentityAmbiguous,
     IdentityConflict,
-    IdentityUnavailable,
-    AmbiguousIdentityCandidates,
     CachedIdentityPendingRevalidation,
     CurrentFileDifferentOrNew,
     InsufficientIdentityEvidence,

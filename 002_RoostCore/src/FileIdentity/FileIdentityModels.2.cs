@@ -49,8 +49,8 @@ public static class FileLinkAttentionPolicy
 	public static bool IsAttentionResolutionKind(RuntimeContextResolutionKind kind) => kind is
 		RuntimeContextResolutionKind.IdentityConflict or
 		RuntimeContextResolutionKind.CurrentFileDifferentOrNew or
-		RuntimeContextResolutionKind.AmbiguousIdentityCandidates or
-		RuntimeContextResolutionKind.IdentityUnavailable or
+		RuntimeContextResolutionKind.IdentityAmbiguous or
+		RuntimeContextResolutionKind.EvidenceUnavailable or
 		RuntimeContextResolutionKind.CachedIdentityPendingRevalidation;
 
 	/// <summary>
