@@ -7,7 +7,8 @@
  * handle (name_to_handle_at), so OpenFileById reopens a renamed or moved file (open_by_handle_at)
  * and GetFinalPathNameByHandleW reads its current path from /proc/self/fd. Strings are UTF-16 as
  * CharSet.Unicode passes them. A failure sets errno to the Win32 error code, which .NET reads for
- * SetLastError=true.
+ * SetLastError=true. open_by_handle_at needs the CAP_DAC_READ_SEARCH capability (run as root);
+ * without it OpenFileById fails.
  */
 #define _GNU_SOURCE
 #include <errno.h>
