@@ -181,9 +181,10 @@ public sealed class NoteSearchSqliteIndex : IDisposable
             }
         }
 
+        var unitsByNote = ReadUnits(query.CandidateMatchExpression);
         var results = candidates.Select(candidate =>
         {
-            var units = ReadUnits(candidate.NoteId);
+            var units = unitsByNote[candidate.NoteId];
             var matchedTerms = query.Terms
                 .Where(term => units.Any(unit => NoteSearchTextMatcher.FindOccurrences(unit.SearchText, term.Term).Count > 0))
                 .Select(term => term.Term)
@@ -212,18 +213,25 @@ public sealed class NoteSearchSqliteIndex : IDisposable
 
     public void Dispose() => _connection.Dispose();
 
-    private List<NoteSearchUnitRecord> ReadUnits(Guid noteId)
+    /// <summary>
+    /// Every unit of every note that has a unit matching the expression, in indexing order.
+    /// </summary>
+    private Dictionary<Guid, List<NoteSearchUnitRecord>> ReadUnits(string matchExpression)
     {
         using var command = _connection.CreateCommand();
         command.CommandText = """
-            SELECT unit_id, unit_type, search_text FROM search_units WHERE note_id = $noteId ORDER BY rowid;
+            SELECT note_id, unit_id, unit_type, search_text FROM search_units
+            WHERE note_id IN (SELECT note_id FROM search_units WHERE search_units MATCH $match)
+            ORDER BY rowid;
             """;
-        command.Parameters.AddWithValue("$noteId", noteId.ToString("N"));
+        command.Parameters.AddWithValue("$match", matchExpression);
         using var reader = command.ExecuteReader();
-        var units = new List<NoteSearchUnitRecord>();
+        var units = new Dictionary<Guid, List<NoteSearchUnitRecord>>();
         while (reader.Read())
         {
-            units.Add(new NoteSearchUnitRecord(noteId, reader.GetString(0), (NoteSearchUnitType)reader.GetInt32(1), reader.GetString(2)));
+            var noteId = Guid.Parse(reader.GetString(0));
+            if (!units.TryGetValue(noteId, out var noteUnits)) units[noteId] = noteUnits = [];
+            noteUnits.Add(new NoteSearchUnitRecord(noteId, reader.GetString(1), (NoteSearchUnitType)reader.GetInt32(2), reader.GetString(3)));
         }
 
         return units;
