@@ -82,7 +82,7 @@ public class DocumentCodecTests
         const string markdown = """
             # Plan
 
-            Some **bold**, *soft*, ~~gone~~ and [a link](https://example.com) or [bad](javascript:alert(1)).
+            Some **bold**, *soft*, ~~gone~~ and [a link](https://example.com) or [bad](javascript:alert(1)) &amp; <https://example.org>.
 
             - [x] done
             - open
@@ -108,6 +108,8 @@ public class DocumentCodecTests
         Assert.True(runs.Single(run => run.Text == "gone").Strikethrough);
         Assert.Equal("https://example.com", runs.Single(run => run.Text == "a link").Hyperlink);
         Assert.Null(runs.Single(run => run.Text == "bad").Hyperlink);
+        Assert.Single(runs, run => run.Text == "&");
+        Assert.Equal("https://example.org", runs.Single(run => run.Text == "https://example.org").Hyperlink);
         Assert.True(blocks[2].IsChecked);
         Assert.Equal("done", blocks[2].Runs[0].Text);
         Assert.Equal(1, blocks[4].IndentLevel);

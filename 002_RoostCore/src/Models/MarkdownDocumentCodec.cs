@@ -222,6 +222,14 @@ public static class MarkdownDocumentCodec
             case CodeInline codeInline:
                 AddRun(runs, codeInline.Content, bold, italic, strikethrough, true, link);
                 break;
+            case HtmlEntityInline entity:
+                AddRun(runs, entity.Transcoded.ToString(), bold, italic, strikethrough, code, link);
+                break;
+            case AutolinkInline autolink:
+                // The address is both the text and the link; an e-mail address links by mailto.
+                var autolinkUrl = autolink.IsEmail ? "mailto:" + autolink.Url : autolink.Url;
+                AddRun(runs, autolink.Url, bold, italic, strikethrough, code, SafeLinkProtocols.IsSafe(autolinkUrl) ? autolinkUrl : link);
+                break;
             case LineBreakInline:
                 AddRun(runs, "\n", bold, italic, strikethrough, code, link);
                 break;

@@ -372,14 +372,14 @@ public static class RichTextDocumentCodec
     {
         var text = string.Concat(block.Runs.Select(run => run.Text));
         var listKind = EffectiveListKind(block);
-        // The checkbox prefix applies only on the default path. Typed blocks such as images or
-        // tables never get it.
+        // The checkbox or number prefix applies only on the default path. Typed blocks such as
+        // images or tables never get it.
         var prefix = listKind == RichListKind.Checklist
             ? block.IsChecked ? "[x] " : "[ ] "
             : string.Empty;
         if (listKind == RichListKind.Number)
         {
-            number++;
+            prefix = $"{number++}. ";
         }
 
         switch (block.Type)
