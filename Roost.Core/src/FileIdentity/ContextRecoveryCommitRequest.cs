@@ -1,5 +1,4 @@
 using System.Collections.Immutable;
-using System.Runtime.InteropServices;
 using Roost.Core.Matching;
 
 namespace Roost.Core.FileIdentity;
@@ -31,25 +30,19 @@ public sealed record ContextRecoveryCommitRequest
 
         // Candidates are sorted by context id so the order never depends on the caller's
         // enumeration order.
-        var orderedCandidates = new List<RuntimeContextCandidate>();
-        orderedCandidates.AddRange(expectedCandidates.OrderBy(candidate => candidate.ContextId));
-        // Wraps the fresh array without copying; nothing else holds that array, so the result
-        // stays immutable.
-        ExpectedCandidates = ImmutableCollectionsMarshal.AsImmutableArray(orderedCandidates.ToArray());
+        ExpectedCandidates = expectedCandidates.OrderBy(candidate => candidate.ContextId).ToImmutableArray();
 
-        var orderedRecoveryCandidates = new List<Guid>();
         // When no recovery ids are given, they are derived from the expected window, file
         // observation and sorted candidates; either way duplicates are dropped and ids sorted.
-        orderedRecoveryCandidates.AddRange(
+        ExpectedRecoveryCandidateContextIds =
             (expectedRecoveryCandidateContextIds
              ?? RuntimeContextResolver.Resolve(
                  expectedWindow,
                  expectedFileObservation,
                  ExpectedCandidates).RecoveryCandidateContextIds)
             .Distinct()
-            .Order());
-        ExpectedRecoveryCandidateContextIds = ImmutableCollectionsMarshal.AsImmutableArray(
-            orderedRecoveryCandidates.ToArray());
+            .Order()
+            .ToImmutableArray();
 
         SelectedContextId = selectedContextId;
         ConditionalReplacementConfirmed = conditionalReplacementConfirmed;
@@ -72,15 +65,8 @@ public sealed record ContextRecoveryCommitRequest
     /// <summary>
     /// Rebuilt on every read: distinct, sorted context ids of the expected candidates.
     /// </summary>
-    public ImmutableArray<Guid> ExpectedCandidateContextIds
-    {
-        get
-        {
-            var ids = new List<Guid>();
-            ids.AddRange(ExpectedCandidates.Select(candidate => candidate.ContextId).Distinct().Order());
-            return ImmutableCollectionsMarshal.AsImmutableArray(ids.ToArray());
-        }
-    }
+    public ImmutableArray<Guid> ExpectedCandidateContextIds =>
+        ExpectedCandidates.Select(candidate => candidate.ContextId).Distinct().Order().ToImmutableArray();
 
     public ImmutableArray<Guid> ExpectedRecoveryCandidateContextIds { get; }
 

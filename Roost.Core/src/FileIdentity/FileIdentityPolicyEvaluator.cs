@@ -49,7 +49,6 @@ public static class FileIdentityPolicyEvaluator
         var nativeIdentityDifferent = comparison.NativeFileId == FileEvidenceComparisonState.Different;
         var volume = GetVolumeFacts(comparison);
 
-        var volumeConflicting = volume.Conflicting;
         // && binds tighter than ||, so this reads (path or native id matches, and a volume
         // differs) or (path and native id both match while the comparison still reports
         // conflicting identity evidence). Either way a matching locator contradicts other strong
@@ -62,7 +61,7 @@ public static class FileIdentityPolicyEvaluator
                                         comparison.HasConflictingIdentityEvidence;
         // This check must run before the StrongContinuity branch, or a path and native id match on
         // a different volume would be activated automatically.
-        if (volumeConflicting || conflictingStrongEvidence)
+        if (volume.Conflicting || conflictingStrongEvidence)
         {
             return Result(
                 FileIdentityPolicyClassification.ConflictingStrongEvidence,

@@ -6,8 +6,8 @@ public sealed record FileIdentityPolicyResult
 {
     /// <summary>
     /// Each evidence sequence is enumerated exactly once and copied, so later changes to the
-    /// caller's collections never reach this result. A null sequence throws from AddRange rather
-    /// than becoming empty.
+    /// caller's collections never reach this result. A null sequence throws rather than becoming
+    /// empty.
     /// </summary>
     public FileIdentityPolicyResult(
         FileIdentityPolicyClassification classification,
@@ -26,19 +26,11 @@ public sealed record FileIdentityPolicyResult
         EvidenceStrength = evidenceStrength;
         Guidance = guidance;
         Comparison = comparison;
-        // Copying through a list keeps the facts in the order the caller supplied them.
-        var supporting = new List<FileIdentityPolicyEvidenceFact>();
-        supporting.AddRange(supportingEvidence);
-        SupportingEvidence = supporting.ToImmutableArray();
-        var conflicting = new List<FileIdentityPolicyEvidenceFact>();
-        conflicting.AddRange(conflictingEvidence);
-        ConflictingEvidence = conflicting.ToImmutableArray();
-        var recognition = new List<FileIdentityPolicyEvidenceFact>();
-        recognition.AddRange(recognitionEvidence);
-        RecognitionEvidence = recognition.ToImmutableArray();
-        var availability = new List<FileIdentityPolicyEvidenceFact>();
-        availability.AddRange(availabilityEvidence);
-        AvailabilityEvidence = availability.ToImmutableArray();
+        // Copying keeps the facts in the order the caller supplied them.
+        SupportingEvidence = supportingEvidence.ToImmutableArray();
+        ConflictingEvidence = conflictingEvidence.ToImmutableArray();
+        RecognitionEvidence = recognitionEvidence.ToImmutableArray();
+        AvailabilityEvidence = availabilityEvidence.ToImmutableArray();
     }
 
     public FileIdentityPolicyClassification Classification { get; }

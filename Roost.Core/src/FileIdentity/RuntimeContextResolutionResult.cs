@@ -1,5 +1,4 @@
 using System.Collections.Immutable;
-using System.Runtime.InteropServices;
 
 namespace Roost.Core.FileIdentity;
 
@@ -30,7 +29,7 @@ public sealed record RuntimeContextResolutionResult
         RecoveryCandidateContextIds = MakeImmutable(recoveryCandidateContextIds ?? diagnosticCandidateContextIds);
         // Assessments are copied but not deduplicated, unlike the candidate id lists; a null
         // argument yields an empty array rather than a default one.
-        CandidateAssessments = ImmutableCollectionsMarshal.AsImmutableArray((candidateAssessments ?? Array.Empty<RuntimeContextCandidateAssessment>()).ToArray());
+        CandidateAssessments = (candidateAssessments ?? []).ToImmutableArray();
     }
 
     public RuntimeContextResolutionKind Kind { get; }
@@ -68,12 +67,8 @@ public sealed record RuntimeContextResolutionResult
 
     private static ImmutableArray<T> MakeImmutable<T>(IEnumerable<T> values)
     {
-        List<T> buffer = new();
         // Duplicates are dropped keeping first-seen order, so callers may pass overlapping
         // candidate lists.
-        buffer.AddRange(values.Distinct());
-        // ToArray makes a fresh copy, so wrapping it without another copy leaves no outside
-        // reference that could mutate the array.
-        return ImmutableCollectionsMarshal.AsImmutableArray(buffer.ToArray());
+        return values.Distinct().ToImmutableArray();
     }
 }

@@ -166,14 +166,12 @@ public sealed class TemporaryTargetResolutionRegistry
   {
     lock (_gate)
     {
-      var pruned = new List<TemporaryResolutionPruneRecord>();
-      pruned.AddRange(_entries.Values.Select(entry =>
-          new TemporaryResolutionPruneRecord(entry.Key, entry.Resolution.ContextId, reason)));
       // The records are copied before the dictionary is cleared, so the returned list lists every
       // entry that was removed.
-      var result = pruned.ToArray();
+      var pruned = _entries.Values.Select(entry =>
+          new TemporaryResolutionPruneRecord(entry.Key, entry.Resolution.ContextId, reason)).ToArray();
       _entries.Clear();
-      return result;
+      return pruned;
     }
   }
 

@@ -209,9 +209,9 @@ public static class ListEditing
         {
             var text = run.Text ?? string.Empty;
             var from = Math.Max(0, start - position);
-            // end - position is computed in long arithmetic, so passing int.MaxValue as end cannot
-            // overflow.
-            var to = (int)Math.Min(text.Length, end - position);
+            // position is never negative, so end - position cannot overflow when end is
+            // int.MaxValue.
+            var to = Math.Min(text.Length, end - position);
             position += text.Length;
             if (to <= from)
             {

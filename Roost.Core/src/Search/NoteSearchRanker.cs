@@ -25,8 +25,6 @@ public static class NoteSearchRanker
         IReadOnlyList<NoteSearchUnitRecord> units,
         double bm25Score)
     {
-        var totalTermCount = query.Terms.Count;
-        var matchedTermCount = matchedTerms.Count;
         // A phrase counts as exact only when it occurs inside one unit, not split across units.
         var hasExactPhraseMatch = query.Phrases.Count > 0
             && query.Phrases.Any(phrase => units.Any(unit =>
@@ -38,7 +36,7 @@ public static class NoteSearchRanker
         var hasTitleMatch = units.Any(unit => unit.UnitType == NoteSearchUnitType.Title && QueryMatchesText(query, unit.SearchText));
         var hasContextMatch = units.Any(unit => unit.UnitType == NoteSearchUnitType.Context && QueryMatchesText(query, unit.SearchText));
 
-        var baseResult = new NoteSearchResult(
+        return new NoteSearchResult(
             noteId,
             title,
             isAttached,
@@ -46,16 +44,14 @@ public static class NoteSearchRanker
             isArchived,
             createdUtc,
             updatedUtc,
-            matchedTermCount,
-            totalTermCount,
+            matchedTerms.Count,
+            query.Terms.Count,
             hasExactPhraseMatch,
             hasProximityMatch,
             hasTitleMatch,
             hasContextMatch,
             bm25Score,
-            Array.Empty<NoteSearchSnippet>());
-
-        return baseResult with { Snippets = NoteSearchSnippetBuilder.Build(query, units) };
+            NoteSearchSnippetBuilder.Build(query, units));
     }
 
     public static double ComputeScore(NoteSearchResult result)

@@ -4,8 +4,7 @@ using System.Collections.Generic;
 namespace Roost.Core.Search;
 
 /// <summary>
-/// One note's search hit; MatchedTermCount is at most TotalTermCount, and Snippets is empty until
-/// BuildResult fills it.
+/// One note's search hit; MatchedTermCount is at most TotalTermCount.
 /// </summary>
 public sealed record NoteSearchResult(
     Guid NoteId,

@@ -32,11 +32,6 @@ public sealed class WindowsFileIdentityAcquisitionService : IFileIdentityAcquisi
 
         var inputPath = FileEvidence<string>.Present(path);
         string normalizedPath;
-        string fileName;
-        FileEvidence<string> fileNameEvidence;
-        WindowsVolumeObservation volume;
-        WindowsFileObservation file;
-        FileSystemCapabilities capabilities;
         try
         {
             // GetFullPath resolves relative paths against the process's current directory, so the
@@ -52,20 +47,20 @@ public sealed class WindowsFileIdentityAcquisitionService : IFileIdentityAcquisi
         }
 
         var pathEvidence = FileEvidence<string>.Present(normalizedPath);
-        fileName = Path.GetFileName(normalizedPath);
+        var fileName = Path.GetFileName(normalizedPath);
         // A root such as "C:\" normalizes to a path with no file name, so the name is reported as
         // unavailable rather than empty.
-        fileNameEvidence = string.IsNullOrWhiteSpace(fileName)
+        var fileNameEvidence = string.IsNullOrWhiteSpace(fileName)
             ? FileEvidence<string>.Unavailable("The normalized path has no file name.")
             : FileEvidence<string>.Present(fileName);
 
         // Volume and file are observed separately; each observation carries its own evidence
         // states, and neither call's failure stops the snapshot from being built.
-        volume = _platform.ObserveVolume(normalizedPath);
-        file = _platform.ObserveFile(normalizedPath);
+        var volume = _platform.ObserveVolume(normalizedPath);
+        var file = _platform.ObserveFile(normalizedPath);
         // The first capability is the path itself, which is always available here because
         // GetFullPath succeeded.
-        capabilities = new FileSystemCapabilities(
+        var capabilities = new FileSystemCapabilities(
              FileCapabilityState.Available,
              NativeFileIdentity: ToCapability(file.NativeFileId),
             VolumeIdentity: ToCapability(volume.VolumeIdentity),
