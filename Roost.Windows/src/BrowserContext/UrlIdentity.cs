@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
+using Roost.Core.Matching;
 
 namespace Roost.Windows.BrowserContext;
 
@@ -90,10 +91,10 @@ public static class UrlIdentity
         if (scheme > 0 && NonWebSchemes.Contains(canonical[..scheme]) && !canonical.StartsWith("localhost", StringComparison.Ordinal))
             return null;
         var queryIndex = canonical.IndexOf('?');
-        if (queryIndex < 0) return "url:" + canonical;
+        if (queryIndex < 0) return BrowserPageIdentity.Prefix + canonical;
         var query = canonical[queryIndex..];
         var digest = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(query)))[..16].ToLowerInvariant();
-        return "url:" + canonical[..queryIndex] + "?~" + digest;
+        return BrowserPageIdentity.Prefix + canonical[..queryIndex] + BrowserPageIdentity.QueryMarker + digest;
     }
 
     private static string? NormalizeAuthority(string authority)

@@ -131,7 +131,7 @@ public sealed class WindowsFileIdentityPathResolver : IFileIdentityPathResolver
         public uint Size;
         public FileIdType Type;
 
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 16)]
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = NativeFileId.ByteLength)]
         public byte[] ExtendedFileId;
     }
 }

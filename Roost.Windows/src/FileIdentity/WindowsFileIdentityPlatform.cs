@@ -215,7 +215,7 @@ internal sealed class WindowsFileIdentityPlatform : IWindowsFileIdentityPlatform
     {
         public ulong VolumeSerialNumber;
 
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 16)]
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = NativeFileId.ByteLength)]
         public byte[] FileId;
     }
 
