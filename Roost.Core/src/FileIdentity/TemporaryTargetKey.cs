@@ -73,8 +73,8 @@ public sealed record TemporaryTargetKey
     // not produce a locator.
     if (observation.Identity.VolumeIdentity.TryGetValue(out var volume) && !string.IsNullOrWhiteSpace(volume))
       return $"file:{id}@{volume.ToUpperInvariant()}";
-    if (!observation.Identity.NativeVolumeSerialNumber.TryGetValue(out var volumeHandle)) return null;
-    return $"file:{id}@{volumeHandle}";
+    if (!observation.Identity.NativeVolumeSerialNumber.TryGetValue(out var volumeSerial)) return null;
+    return $"file:{id}@{volumeSerial}";
   }
 
   /// <summary>

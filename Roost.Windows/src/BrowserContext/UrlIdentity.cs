@@ -87,8 +87,8 @@ public static class UrlIdentity
     public static string? ToStorageIdentity(string? canonical)
     {
         if (string.IsNullOrEmpty(canonical)) return null;
-        var scheme = canonical.IndexOf(':');
-        if (scheme > 0 && NonWebSchemes.Contains(canonical[..scheme]) && !canonical.StartsWith("localhost", StringComparison.Ordinal))
+        var colon = canonical.IndexOf(':');
+        if (colon > 0 && NonWebSchemes.Contains(canonical[..colon]) && !canonical.StartsWith("localhost", StringComparison.Ordinal))
             return null;
         var queryIndex = canonical.IndexOf('?');
         if (queryIndex < 0) return BrowserPageIdentity.Prefix + canonical;
